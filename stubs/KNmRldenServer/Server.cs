@@ -55,7 +55,7 @@ namespace KNmRldenServer
                     new Thread(() => Serve(client)) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
             {
                 // The listener was stopped.
             }
