@@ -135,14 +135,15 @@ namespace KNmRldenServer
         {
             var method = typeof(IKNmRldenWCF).GetMethods().First(m => m.GetCustomAttribute<OperationContractAttribute>().Action == request.Headers.Action);
             var parameters = method.GetParameters();
+            var inputs = parameters.Where(p => !p.IsOut).ToArray();
             var args = new object[parameters.Length];
             var body = request.GetReaderAtBodyContents();
             body.ReadStartElement(method.Name, Namespace);
-            foreach (var p in parameters.Where(p => !p.IsOut))
+            foreach (var p in inputs)
             {
                 args[p.Position] = Serializer(p.ParameterType, p.Name).ReadObject(body);
             }
-            log.WriteLine(method.Name + "(" + string.Join(", ", parameters.Where(p => !p.IsOut).Select(p => Show(args[p.Position]))) + ")");
+            log.WriteLine(method.Name + "(" + string.Join(", ", inputs.Select(p => Show(args[p.Position]))) + ")");
             Message reply;
             try
             {
