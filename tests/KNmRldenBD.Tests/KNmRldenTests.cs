@@ -20,6 +20,7 @@ namespace KNmRldenBD.Tests
 
         KNmRlden Connect(int idleSeconds = 600)
         {
+            server?.Dispose();
             server = new Server(0, "ADMIN", "secreto", idleSeconds, log);
             var rlden = new KNmRlden();
             rlden.Set_Appserver("127.0.0.1:" + server.Port, "KNmRldenWCF");
