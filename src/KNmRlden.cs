@@ -50,9 +50,9 @@ namespace KNmRldenBD
     }
 
     /// <summary>
-    /// The first communication failure or timeout triggers one reconnect, relogin and retry. An
-    /// exception thrown by the retry is not caught by the sibling handlers and leaves as a raw .NET
-    /// exception, not a COMException.
+    /// The first communication failure triggers one reconnect, relogin and retry. An exception
+    /// thrown by the retry is not caught by the sibling handlers and leaves as a raw .NET
+    /// exception, not a COMException. A timeout reconnects and logs in again without a retry.
     /// </summary>
     public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
     {
@@ -77,12 +77,12 @@ namespace KNmRldenBD
             v = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
             return v == null ? DBNull.Value : v;
         }
-        catch (TimeoutException)
+        catch (TimeoutException e)
         {
             // abrir sesión, antes de generar el mensaje, capcho para verificar que mientras abro el timeout no se espere mas
+            // The server may already have applied the delta, so it is not sent again.
             InicializaServer();
-            v = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-            return v == null ? DBNull.Value : v;
+            throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + Message);
         }
         catch (Exception e)
         {
@@ -550,16 +550,12 @@ namespace KNmRldenBD
             pDataOUT = dataOut;
             return data_he;
         }
-        catch (TimeoutException)
+        catch (TimeoutException e)
         {
             // abrir sesión, antes de generar el mensaje, capcho para verificar que mientras abro el timeout no se espere mas
+            // The server may already have run the statement, so it is not sent again.
             InicializaServer();
-            object[] param1 = (object[])pDataIN;
-            object[] dataOut;
-
-            int data_he = com.EjecutarSQL(param1, out dataOut, out pStError);
-            pDataOUT = dataOut;
-            return data_he;
+            throw new System.Runtime.InteropServices.COMException(e.GetType().FullName + "  " + Message);
         }
         catch (Exception e)
         {

@@ -43,6 +43,9 @@ namespace KNmRldenServer
 
         public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
 
+        /// <summary>Milliseconds to hold the next reply, after its operation has run.</summary>
+        public int DelayNextReply;
+
         public void Dispose() => listener.Stop();
 
         void Accept()
@@ -89,6 +92,7 @@ namespace KNmRldenServer
                         var bytes = new byte[ReadSize(stream)];
                         stream.ReadExactly(bytes);
                         var reply = encoder.WriteMessage(Dispatch(service, encoder.ReadMessage(new ArraySegment<byte>(bytes), buffers)), int.MaxValue, buffers);
+                        Thread.Sleep(Interlocked.Exchange(ref DelayNextReply, 0));
                         stream.WriteByte(0x06);
                         int size = reply.Count;
                         for (; size >= 0x80; size >>= 7)

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using System.Threading;
 using KNmRldenBD;
 using KNmRldenServer;
@@ -138,6 +140,21 @@ namespace KNmRldenBD.Tests
             Thread.Sleep(1500);
             Assert.Equal(0, rlden.EjecutarSQL(new object[] { "SELECT count(*) FROM t" }, out object rows, out _));
             Assert.Equal(new object[] { new object[] { 1L } }, rows);
+
+            // A timeout can come after the server has applied a change, so the change is not sent again.
+            TimeOut(rlden);
+            Assert.Contains(Inactivity, Assert.Throws<COMException>(() => app.AS_ApplyUpdates("t", new object[] { new object[] { 2 } }, 0, out _, ref owner)).Message);
+            TimeOut(rlden);
+            Assert.Contains(Inactivity, Assert.Throws<COMException>(() => rlden.EjecutarSQL(new object[] { "INSERT INTO t VALUES (3)" }, out _, out _)).Message);
+            Assert.Equal(0, rlden.EjecutarSQL(new object[] { "SELECT count(*) FROM t" }, out rows, out _));
+            Assert.Equal(new object[] { new object[] { 3L } }, rows);
+        }
+
+        /// <summary>Makes the next reply come after the client's operation timeout.</summary>
+        void TimeOut(KNmRlden rlden)
+        {
+            ((IContextChannel)typeof(KNmRlden).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rlden)).OperationTimeout = TimeSpan.FromMilliseconds(500);
+            server.DelayNextReply = 1000;
         }
 
         [Fact]
