@@ -43,9 +43,10 @@ namespace KNmRldenBD
     {
         g_valueA = valueA;
         g_valueB = valueB;
-        // Each call creates a fresh channel and drops the previous one without closing it. Because
-        // the service contract requires a session, the login state lives on the new channel until
+        // Each call creates a fresh channel and aborts the previous one. Because the service
+        // contract requires a session, the login state lives on the new channel until
         // ProgramLogin runs again.
+        ((System.ServiceModel.ICommunicationObject)com)?.Abort();
         com = new ServiceWrapper<KNmRldenBD.ServiceReference.IKNmRldenWCF>(valueA, valueB).Channel;
     }
 
@@ -589,8 +590,8 @@ namespace KNmRldenBD
 
         /// <summary>
         /// Following the WCF rule, a faulted channel must be aborted because Close on it throws.
-        /// Only the current channel is released, since channels replaced by Set_Appserver were
-        /// never closed.
+        /// Only the current channel is released, since Set_Appserver aborts the channels it
+        /// replaces.
         /// </summary>
         public void Dispose()
         {
