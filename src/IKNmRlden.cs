@@ -14,7 +14,7 @@ namespace KNmRldenBD
     {
         // Conexion Servidor ---------------
         // INICIAR CONEXION
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string server, string service);
 
         // LOGIN INTERNO
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);

@@ -29,7 +29,7 @@ namespace KNmRldenBD
     /// </summary>
     private void InicializaServer()
     {
-        Set_Appserver(g_valueA, g_valueB);
+        Set_Appserver(g_server, g_service);
         // A login result of 1 is treated as failure. A communication failure or timeout during
         // this relogin makes ProgramLogin return 0, so it passes here and the retry that follows
         // runs on the new channel.
@@ -39,15 +39,15 @@ namespace KNmRldenBD
         }
     }
 
-    public void Set_Appserver(string valueA, string valueB)
+    public void Set_Appserver(string server, string service)
     {
-        g_valueA = valueA;
-        g_valueB = valueB;
+        g_server = server;
+        g_service = service;
         // Each call creates a fresh channel and aborts the previous one. Because the service
         // contract requires a session, the login state lives on the new channel until
         // ProgramLogin runs again.
         ((System.ServiceModel.ICommunicationObject)com)?.Abort();
-        com = new ServiceWrapper<KNmRldenBD.ServiceReference.IKNmRldenWCF>(valueA, valueB).Channel;
+        com = new ServiceWrapper<IKNmRldenWCF>(server, service).Channel;
     }
 
     /// <summary>
@@ -292,7 +292,7 @@ namespace KNmRldenBD
 
     // Declaración de Variables
     // globales
-    private KNmRldenBD.ServiceReference.IKNmRldenWCF com;
+    private IKNmRldenWCF com;
     /// <summary>
     /// This holds the last login input and is replayed by InicializaServer on reconnect. Each new
     /// ProgramLogin call overwrites it.
@@ -300,8 +300,8 @@ namespace KNmRldenBD
     object g_data_in;
     object g_data_out;
     string g_Txterror;
-    string g_valueA;
-    string g_valueB;
+    string g_server;
+    string g_service;
 
     // Codigo de los métodos
     // CONEXION SERVIDOR -------------------
@@ -329,13 +329,13 @@ namespace KNmRldenBD
             // A communication failure or timeout is reported as a return of 0 with data_out set to
             // 0, not as an exception. Callers must read p_txtError to tell it apart from a real
             // result.
-            p_data_out = (object)0;
+            p_data_out = 0;
             p_txtError = e.Message;
             return 0;
         }
         catch (TimeoutException e)
         {
-            p_data_out = (object)0;
+            p_data_out = 0;
             p_txtError = e.Message;
             return 0;
         }
@@ -446,11 +446,11 @@ namespace KNmRldenBD
     {
         try
         {
-            object[] param1 = (object[])pArrPrograma;
+            object[] param = (object[])pArrPrograma;
             
-            object[] param4;
-            com.BuscarPathProgramaArreglo(param1, pStParams, pStTipUsua, pStCodUsua, out param4);
-            pDataOUT = param4;
+            object[] dataOut;
+            com.BuscarPathProgramaArreglo(param, pStParams, pStTipUsua, pStCodUsua, out dataOut);
+            pDataOUT = dataOut;
         }
         catch (System.ServiceModel.FaultException e)
         {
@@ -475,10 +475,9 @@ namespace KNmRldenBD
     {
         try
         {
-            object[] param1 = (object[])pDataIN;
+            object[] param = (object[])pDataIN;
 
-            int data_Out = com.GenerarRMT(param1);
-            return data_Out;
+            return com.GenerarRMT(param);
         }
         catch (System.ServiceModel.FaultException e)
         {
@@ -502,8 +501,8 @@ namespace KNmRldenBD
     {
         try
         {
-            object[] param1 = (object[])pDataIN;
-            com.AsignaEmpresa(param1);
+            object[] param = (object[])pDataIN;
+            com.AsignaEmpresa(param);
         }
         catch (System.ServiceModel.FaultException e)
         {
@@ -527,12 +526,12 @@ namespace KNmRldenBD
     {
         try
         {
-            object[] param1 = (object[])pDataIN;
+            object[] param = (object[])pDataIN;
             object[] dataOut;
 
-            int data_he = com.EjecutarSQL(param1, out dataOut, out pStError);
+            int salida = com.EjecutarSQL(param, out dataOut, out pStError);
             pDataOUT = dataOut;
-            return data_he;
+            return salida;
         }
         catch (System.ServiceModel.FaultException e)
         {
@@ -544,12 +543,12 @@ namespace KNmRldenBD
             InicializaServer();
             // The input is cast again for the single retry after relogin. An exception raised in
             // this block escapes without conversion.
-            object[] param1 = (object[])pDataIN;
+            object[] param = (object[])pDataIN;
             object[] dataOut;
 
-            int data_he = com.EjecutarSQL(param1, out dataOut, out pStError);
+            int salida = com.EjecutarSQL(param, out dataOut, out pStError);
             pDataOUT = dataOut;
-            return data_he;
+            return salida;
         }
         catch (TimeoutException e)
         {
