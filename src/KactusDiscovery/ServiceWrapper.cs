@@ -3,8 +3,8 @@ using System.ServiceModel;
 namespace KactusDiscovery
 {
     /// <summary>
-    /// Opens a session channel of contract T to net.tcp://{server}/{service}, where server is the
-    /// server as host:port and service the service's name.
+    /// Opens a session channel of contract T to net.tcp://{server}/{service}, where server is
+    /// host:port and service the service's name.
     /// </summary>
     public class ServiceWrapper<T>
     {
